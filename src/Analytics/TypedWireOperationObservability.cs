@@ -14,7 +14,6 @@ using VALNEVIK.Huxley.Utilities;
 using VALNEVIK.Huxley.Services.Core.OperationsCache;
 using VALNEVIK.RedisLogger.Batched;
 using VALNEVIK.Huxley.VersionIndependent.Utilities.Logging;
-using Huxley.Core.IoC;
 
 namespace VALNEVIK.Huxley.ServiceModel.Server.Analytics
 {

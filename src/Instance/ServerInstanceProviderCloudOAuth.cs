@@ -13,7 +13,7 @@ using VALNEVIK.Huxley.DataAccessLayer.Utilities;
 using VALNEVIK.Huxley.Service.Gateway.API;
 using VALNEVIK.Huxley.Services.API.Entities;
 using VALNEVIK.Huxley.Utilities;
-using VALNEVIK.Huxley.Utilities.ServiceContext;
+using ServiceContext = VALNEVIK.Huxley.Utilities.ServiceContext;
 using VALNEVIK.Huxley.VersionIndependent.Utilities.Logging;
 using VALNEVIK.RedisLogger.Batched;
 

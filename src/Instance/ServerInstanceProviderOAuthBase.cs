@@ -1,7 +1,6 @@
 using VALNEVIK.Huxley.API.Core;
 using VALNEVIK.Huxley.Cloud.Configuration;
 using VALNEVIK.Huxley.Context;
-using VALNEVIK.Huxley.ServiceModel.Server.Services;
 using VALNEVIK.Huxley.Utilities;
 using System;
 using System.ServiceModel.Channels;

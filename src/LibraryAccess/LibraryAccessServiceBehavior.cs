@@ -3,7 +3,6 @@ using System.ServiceModel;
 using System.ServiceModel.Channels;
 using System.ServiceModel.Description;
 using System.ServiceModel.Dispatcher;
-using VALNEVIK.Huxley.Service.Factory.Local;
 using VALNEVIK.Huxley.Utilities.ServiceContext;
 
 namespace VALNEVIK.Huxley.ServiceModel.Server.LibraryAccess

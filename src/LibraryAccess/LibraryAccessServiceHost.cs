@@ -3,7 +3,7 @@ using System.ServiceModel;
 
 namespace VALNEVIK.Huxley.ServiceModel.Server.LibraryAccess
 {
-	public class LibraryAccessServiceHost : ServiceHost
+	public class LibraryAccessServiceHost : System.ServiceModel.ServiceHost
 	{
 		public LibraryAccessServiceHost(Type serviceType, params Uri[] baseAddresses)
 			: base(serviceType, baseAddresses)

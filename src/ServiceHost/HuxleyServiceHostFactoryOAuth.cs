@@ -8,7 +8,6 @@ using VALNEVIK.ARLive.Dynamic.Resolver;
 using VALNEVIK.Huxley.ServiceModel.Behavior;
 using VALNEVIK.Huxley.Cloud.Configuration;
 using VALNEVIK.Huxley.Service.Gateway.Service;
-using VALNEVIK.Huxley.Services.API.ARLive;
 using SplitSdk = VALNEVIK.Huxley.Utilities.ARLive.FeatureToggleClient.SplitSdk;
 using VALNEVIK.Huxley.VersionIndependent.Utilities.Logging;
 using ILogger = VALNEVIK.Huxley.VersionIndependent.Utilities.Logging.ILogger;

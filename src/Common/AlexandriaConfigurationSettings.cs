@@ -1,0 +1,9 @@
+namespace VALNEVIK.Huxley.Context
+{
+    public class AlexandriaConfigurationSettings
+    {
+        public AlexandriaConfigurationSettings(string apiUrl)
+        {
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace VALNEVIK.Huxley.VersionIndependent.Utilities.Library
+{
+    public interface ILibraryUtilities
+    {
+        string GetLibraryRoot(bool createIfMissing);
+    }
+}

@@ -1,0 +1,9 @@
+namespace VALNEVIK.Huxley.API.Services.Helpers.NewCompanyFileService
+{
+    public interface INewCompanyFileSettingsHelper
+    {
+        NewCompanyFileSettings DeserializeFromString(string settings);
+
+        string SerializeToString(NewCompanyFileSettings settings);
+    }
+}
