@@ -1,4 +1,5 @@
 using System.IdentityModel.Selectors;
+using System.ServiceModel;
 using System.ServiceModel.Description;
 using System.ServiceModel.Security;
 
@@ -13,6 +14,19 @@ namespace VALNEVIK.Huxley.ServiceModel.Server.LibraryAccess
 
         private NetworkModeServiceCredentials(ServiceCredentials clone) : base(clone)
         {
+        }
+
+        /// <summary>
+        /// Network mode: the caller's user name and password become the call's claims principal.
+        /// </summary>
+        public static void ConfigureServiceHost(ServiceHostBase serviceHost)
+        {
+            var credentials = new NetworkModeServiceCredentials();
+            credentials.UserNameAuthentication.UserNamePasswordValidationMode = UserNamePasswordValidationMode.Custom;
+            serviceHost.Description.Behaviors.Remove<ServiceCredentials>();
+            serviceHost.Description.Behaviors.Add(credentials);
+            serviceHost.Authorization.ServiceAuthorizationManager = new NetworkModeServiceAuthorizationManager();
+            serviceHost.Authorization.PrincipalPermissionMode = PrincipalPermissionMode.Custom;
         }
 
         protected override ServiceCredentials CloneCore()

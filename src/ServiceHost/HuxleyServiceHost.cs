@@ -18,6 +18,7 @@ using VALNEVIK.Huxley.ServiceModel.Helpers;
 using VALNEVIK.Huxley.ServiceModel.Server.Analytics;
 using VALNEVIK.Huxley.ServiceModel.Server.Behavior;
 using VALNEVIK.Huxley.ServiceModel.Server.Instance;
+using VALNEVIK.Huxley.ServiceModel.Server.LibraryAccess;
 using HuxleyApplicationContext = VALNEVIK.Huxley.VersionIndependent.Utilities.Context.ApplicationContext;
 
 namespace VALNEVIK.Huxley.ServiceModel.Server.ServiceHost
@@ -50,6 +51,7 @@ namespace VALNEVIK.Huxley.ServiceModel.Server.ServiceHost
 
         private void ReplaceServiceCredentials()
         {
+            NetworkModeServiceCredentials.ConfigureServiceHost(this);
         }
 
         protected override void ApplyConfiguration()

@@ -10,6 +10,7 @@ using VALNEVIK.Huxley.ServiceModel.Compression;
 using VALNEVIK.Huxley.ServiceModel.Helpers;
 using VALNEVIK.Huxley.ServiceModel.Server.Behavior;
 using VALNEVIK.Huxley.ServiceModel.Server.Instance;
+using VALNEVIK.Huxley.ServiceModel.Server.LibraryAccess;
 using VALNEVIK.Huxley.Utilities;
 using VALNEVIK.Huxley.Utilities.Context;
 using VALNEVIK.Huxley.Utilities.ServiceContext;
@@ -76,6 +77,7 @@ namespace VALNEVIK.Huxley.ServiceModel.Server.ServiceHost
 
         private void ReplaceServiceCredentials()
         {
+            NetworkModeServiceCredentials.ConfigureServiceHost(this);
         }
 
         protected override void ApplyConfiguration()
