@@ -1,0 +1,74 @@
+using System;
+using System.Collections.Generic;
+using System.Runtime.ExceptionServices;
+using System.ServiceModel;
+using System.ServiceModel.Channels;
+
+namespace VALNEVIK.Huxley.ServiceModel.Server.Tests
+{
+    [ServiceContract]
+    public interface IOperationProbe
+    {
+        [OperationContract]
+        void Run();
+    }
+
+    /// <summary>
+    /// Runs a test's code inside a real WCF operation on a loopback host, for the parts that WCF
+    /// would call there but Mono's WCF does not.
+    /// </summary>
+    public class OperationProbe : IOperationProbe
+    {
+        private static Action _body;
+
+        public void Run()
+        {
+            _body();
+        }
+
+        public static void InOperation(Action body, IDictionary<string, string> httpHeaders = null, IDictionary<string, string> messageHeaders = null)
+        {
+            Exception failure = null;
+            _body = () =>
+            {
+                try
+                {
+                    body();
+                }
+                catch (Exception ex)
+                {
+                    failure = ex;
+                }
+            };
+
+            var address = "http://127.0.0.1:18733/probe";
+            var host = new System.ServiceModel.ServiceHost(typeof(OperationProbe));
+            host.AddServiceEndpoint(typeof(IOperationProbe), new BasicHttpBinding(), address);
+            host.Open();
+            try
+            {
+                TestSupport.Call<IOperationProbe, object>(address, messageHeaders ?? new Dictionary<string, string>(), probe =>
+                {
+                    var httpRequest = new HttpRequestMessageProperty();
+                    foreach (var header in httpHeaders ?? new Dictionary<string, string>())
+                    {
+                        httpRequest.Headers[header.Key] = header.Value;
+                    }
+
+                    OperationContext.Current.OutgoingMessageProperties[HttpRequestMessageProperty.Name] = httpRequest;
+                    probe.Run();
+                    return null;
+                });
+            }
+            finally
+            {
+                host.Close();
+            }
+
+            if (failure != null)
+            {
+                ExceptionDispatchInfo.Capture(failure).Throw();
+            }
+        }
+    }
+}
