@@ -19,17 +19,17 @@ namespace VALNEVIK.Huxley.ServiceModel.Server.Tests
     /// </summary>
     public class OperationProbe : IOperationProbe
     {
-        private static Action _body;
+        public static Action Body { get; set; }
 
         public void Run()
         {
-            _body();
+            Body();
         }
 
         public static void InOperation(Action body, IDictionary<string, string> httpHeaders = null, IDictionary<string, string> messageHeaders = null)
         {
             Exception failure = null;
-            _body = () =>
+            Body = () =>
             {
                 try
                 {
