@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.ExceptionServices;
 using System.ServiceModel;
-using System.ServiceModel.Channels;
+using System.ServiceModel.Dispatcher;
 
 namespace VALNEVIK.Huxley.ServiceModel.Server.Tests
 {
@@ -11,6 +11,23 @@ namespace VALNEVIK.Huxley.ServiceModel.Server.Tests
     {
         [OperationContract]
         void Run();
+    }
+
+    public class OperationProbeInstanceProvider : IInstanceProvider
+    {
+        public object GetInstance(InstanceContext instanceContext)
+        {
+            return new OperationProbe();
+        }
+
+        public object GetInstance(InstanceContext instanceContext, System.ServiceModel.Channels.Message message)
+        {
+            return new OperationProbe();
+        }
+
+        public void ReleaseInstance(InstanceContext instanceContext, object instance)
+        {
+        }
     }
 
     /// <summary>
@@ -49,16 +66,9 @@ namespace VALNEVIK.Huxley.ServiceModel.Server.Tests
             {
                 TestSupport.Call<IOperationProbe, object>(address, messageHeaders ?? new Dictionary<string, string>(), probe =>
                 {
-                    var httpRequest = new HttpRequestMessageProperty();
-                    foreach (var header in httpHeaders ?? new Dictionary<string, string>())
-                    {
-                        httpRequest.Headers[header.Key] = header.Value;
-                    }
-
-                    OperationContext.Current.OutgoingMessageProperties[HttpRequestMessageProperty.Name] = httpRequest;
                     probe.Run();
                     return null;
-                });
+                }, httpHeaders);
             }
             finally
             {

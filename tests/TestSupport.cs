@@ -58,7 +58,7 @@ namespace VALNEVIK.Huxley.ServiceModel.Server.Tests
             return headers;
         }
 
-        public static TResult Call<TChannel, TResult>(string address, IDictionary<string, string> headers, Func<TChannel, TResult> call)
+        public static TResult Call<TChannel, TResult>(string address, IDictionary<string, string> headers, Func<TChannel, TResult> call, IDictionary<string, string> httpHeaders = null)
         {
             var factory = new ChannelFactory<TChannel>(new BasicHttpBinding(), address);
             try
@@ -70,6 +70,14 @@ namespace VALNEVIK.Huxley.ServiceModel.Server.Tests
                     {
                         OperationContext.Current.OutgoingMessageHeaders.Add(MessageHeader.CreateHeader(header.Key, HeaderNamespace, header.Value));
                     }
+
+                    var httpRequest = new HttpRequestMessageProperty();
+                    foreach (var header in httpHeaders ?? new Dictionary<string, string>())
+                    {
+                        httpRequest.Headers[header.Key] = header.Value;
+                    }
+
+                    OperationContext.Current.OutgoingMessageProperties[HttpRequestMessageProperty.Name] = httpRequest;
 
                     return call(channel);
                 }
