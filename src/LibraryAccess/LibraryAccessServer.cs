@@ -22,11 +22,11 @@ namespace VALNEVIK.Huxley.ServiceModel.Server.LibraryAccess
 
         public void Start()
         {   
-            var address = new Uri(string.Format("net.pipe://localhost/HuxleyServer-{0}", _version));
+            var address = new Uri(string.Format(StringConstants.LibraryAccessNamesPipeUriSeed, _version));
 
             _host = new LibraryAccessServiceHost(typeof(LibraryAccessService), address);
 
-            _host.AddServiceEndpoint(typeof(ILibraryAccessService), new NetNamedPipeBinding() , "HuxleyLibraryAccessPipe");
+            _host.AddServiceEndpoint(typeof(ILibraryAccessService), new NetNamedPipeBinding() , StringConstants.LibraryAccessNamedPipeName);
            
             _host.Open();
         }
