@@ -13,7 +13,6 @@ namespace VALNEVIK.Huxley.Utilities.EventEmitter
 
     public interface IEventEmitter
     {
-        bool IsStarted { get; }
     }
 
     public class EventEmitter : IEventEmitter
