@@ -26,7 +26,7 @@ namespace VALNEVIK.Huxley.ServiceModel.Server.LibraryAccess
             serviceHost.Description.Behaviors.Remove<ServiceCredentials>();
             serviceHost.Description.Behaviors.Add(credentials);
             serviceHost.Authorization.ServiceAuthorizationManager = new NetworkModeServiceAuthorizationManager();
-            serviceHost.Authorization.PrincipalPermissionMode = PrincipalPermissionMode.Custom;
+            serviceHost.Authorization.PrincipalPermissionMode = PrincipalPermissionMode.None;
         }
 
         protected override ServiceCredentials CloneCore()
