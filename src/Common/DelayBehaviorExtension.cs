@@ -26,23 +26,47 @@ namespace VALNEVIK.Huxley.ServiceModel.Behavior
 
         public void ApplyDispatchBehavior(ServiceDescription serviceDescription, ServiceHostBase serviceHostBase)
         {
-            foreach (ChannelDispatcher channelDispatcher in serviceHostBase.ChannelDispatchers)
+        }
+
+        public void Validate(ServiceDescription serviceDescription, ServiceHostBase serviceHostBase)
+        {
+            foreach (var endpoint in serviceDescription.Endpoints)
             {
-                foreach (var endpointDispatcher in channelDispatcher.Endpoints)
+                foreach (var operation in endpoint.Contract.Operations)
                 {
-                    foreach (var operation in endpointDispatcher.DispatchRuntime.Operations)
+                    if (_element.Operations.Contains(operation.Name) && operation.Behaviors.Find<DelayOperationBehavior>() == null)
                     {
-                        if (_element.Operations.Contains(operation.Name))
-                        {
-                            operation.Invoker = new DelayInvoker(operation.Invoker, _element.Delay);
-                        }
+                        operation.Behaviors.Add(new DelayOperationBehavior(_element.Delay));
                     }
                 }
             }
         }
 
-        public void Validate(ServiceDescription serviceDescription, ServiceHostBase serviceHostBase)
+        private sealed class DelayOperationBehavior : IOperationBehavior
         {
+            private readonly TimeSpan _delay;
+
+            public DelayOperationBehavior(TimeSpan delay)
+            {
+                _delay = delay;
+            }
+
+            public void AddBindingParameters(OperationDescription operationDescription, BindingParameterCollection bindingParameters)
+            {
+            }
+
+            public void ApplyClientBehavior(OperationDescription operationDescription, ClientOperation clientOperation)
+            {
+            }
+
+            public void ApplyDispatchBehavior(OperationDescription operationDescription, DispatchOperation dispatchOperation)
+            {
+                dispatchOperation.Invoker = new DelayInvoker(dispatchOperation.Invoker, _delay);
+            }
+
+            public void Validate(OperationDescription operationDescription)
+            {
+            }
         }
 
         private sealed class DelayInvoker : IOperationInvoker
