@@ -15,8 +15,10 @@ using Microsoft.IdentityModel.Claims;
 using VALNEVIK.AccountRight.Cloud.Auth.OAuth;
 using VALNEVIK.Huxley.API;
 using VALNEVIK.Huxley.Service.Gateway.API;
+using VALNEVIK.Huxley.Service.Gateway.Service;
 using VALNEVIK.Huxley.ServiceModel.Server.Instance;
 using VALNEVIK.Huxley.ServiceModel.Server.ServiceHost;
+using VALNEVIK.Huxley.Utilities.ServiceContext;
 using VALNEVIK.Huxley.VersionIndependent.Utilities.Context;
 using Xunit;
 using WifClaim = Microsoft.IdentityModel.Claims.Claim;
@@ -59,7 +61,7 @@ namespace VALNEVIK.Huxley.ServiceModel.Server.Tests
                 Assert.Equal("alice", info.UserName);
 
                 API.Core.ICompanyFile opened = null;
-                var provider = new ServerInstanceProviderCloudOAuth(companyFile => opened = companyFile);
+                var provider = new ServerInstanceProviderCloudOAuth(companyFile => new GatewayService(companyFile.Application, opened = companyFile, false, TierMode.LocalCloud));
                 var instanceContext = new InstanceContext(new object());
                 var instance = provider.GetInstance(instanceContext, message);
                 Assert.False(((BusinessLayer.Core.CompanyFile)opened).IsDisposed);

@@ -76,7 +76,7 @@ namespace VALNEVIK.Huxley.ServiceModel.Server.Tests
         }
     
         [Fact]
-        public void OAuthHost_ServesTheSessionsCompanyFileAndReleasesTheThreadsConnection()
+        public void OAuthHost_ServesTheSessionsCompanyFileAgainAfterReleasingTheThreadsConnection()
         {
             var path = Path.Combine(TestSupport.LibraryRoot, TestSupport.CreateCompanyFile(out var dataFileGuid));
             var application = new Application(ServerServiceFactoryManager.Instance, new ApplicationLicence(), null, new FileProfileRepository());
@@ -96,9 +96,9 @@ namespace VALNEVIK.Huxley.ServiceModel.Server.Tests
                 var provider = new ServerInstanceProviderNetworkModeOAuth();
                 var instance = provider.GetInstance(new InstanceContext(new object()), TestSupport.RequestMessage(TestSupport.NetworkHeaders(path, sessionToken)));
                 ((IGatewayService)instance).GetCompanyFileInfo();
-                Assert.False(companyFile.IsDisposed);
                 provider.ReleaseInstance(null, instance);
-                Assert.True(companyFile.IsDisposed);
+                Assert.False(companyFile.IsDisposed);
+                Assert.Equal(dataFileGuid, Call(TestSupport.NetworkHeaders(path, sessionToken)).DataFileGuid);
 
                 var fault = Assert.Throws<FaultException<ExceptionDetail>>(() => Call(TestSupport.NetworkHeaders(path, "unknown-session")));
                 Assert.Equal(typeof(HuxleySessionTimeoutException).FullName, fault.Detail.Type);

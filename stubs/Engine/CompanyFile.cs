@@ -24,15 +24,15 @@ namespace VALNEVIK.Huxley.DataAccessLayer.Utilities
     {
         string DataSource { get; }
 
-        bool IsDisposed { get; }
-
         XElement Read();
 
         void Write(XElement document);
     }
 
     /// <summary>
-    /// Reading the document opens the connection, which is then cached for the thread.
+    /// Reading the document opens the connection, which is then cached for the thread. Each read
+    /// or write opens the file only for its own length, so disposing the connection at the end of
+    /// a call leaves it usable by the next, as with a pooled connection.
     /// </summary>
     public abstract class FileConnection : IConnection
     {
@@ -43,11 +43,8 @@ namespace VALNEVIK.Huxley.DataAccessLayer.Utilities
 
         public string DataSource { get; }
 
-        public bool IsDisposed { get; private set; }
-
         public virtual XElement Read()
         {
-            ThrowIfDisposed();
             var document = XElement.Load(DataSource);
             TlsDbConnectionCache.CacheConnection(this);
             return document;
@@ -55,21 +52,11 @@ namespace VALNEVIK.Huxley.DataAccessLayer.Utilities
 
         public void Write(XElement document)
         {
-            ThrowIfDisposed();
             document.Save(DataSource);
         }
 
         public void Dispose()
         {
-            IsDisposed = true;
-        }
-
-        private void ThrowIfDisposed()
-        {
-            if (IsDisposed)
-            {
-                throw new ObjectDisposedException(GetType().Name);
-            }
         }
     }
 
@@ -219,10 +206,11 @@ namespace VALNEVIK.Huxley.BusinessLayer.Core
 
         public Guid DataFileGuid => (_licence ?? new LicenceService(this).GetCompanyFileLicence()).DataFileGuid ?? Guid.Empty;
 
-        public bool IsDisposed => Connection.IsDisposed;
+        public bool IsDisposed { get; private set; }
 
         public void Dispose()
         {
+            IsDisposed = true;
             Connection.Dispose();
         }
     }
