@@ -81,7 +81,7 @@ namespace Microsoft.IdentityModel.Tokens
 {
     /// <summary>
     /// Builds a claims principal from the claim sets of the call's authorization context and
-    /// puts it under "Principal".
+    /// puts it under "Principal". Sign-in can't be had here, so a call with no claims is refused.
     /// </summary>
     public class IdentityModelServiceAuthorizationManager : ServiceAuthorizationManager
     {
@@ -91,7 +91,13 @@ namespace Microsoft.IdentityModel.Tokens
             var claims = authorizationContext.ClaimSets
                 .SelectMany(claimSet => claimSet)
                 .Where(claim => claim.Resource is string)
-                .Select(claim => new Claim(claim.ClaimType, (string)claim.Resource));
+                .Select(claim => new Claim(claim.ClaimType, (string)claim.Resource))
+                .ToList();
+            if (claims.Count == 0)
+            {
+                return false;
+            }
+
             authorizationContext.Properties["Principal"] = new ClaimsPrincipal(new IClaimsIdentity[] { new ClaimsIdentity(claims) });
             return base.CheckAccessCore(operationContext);
         }

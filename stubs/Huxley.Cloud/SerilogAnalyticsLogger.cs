@@ -59,7 +59,8 @@ namespace VALNEVIK.Huxley.Cloud.Instrumentation.Serilog
 
         private void Roll()
         {
-            File.Delete(BufferPath + "." + (_retainedFileCount - 1));
+            var oldest = _retainedFileCount - 1;
+            File.Delete(oldest == 0 ? BufferPath : BufferPath + "." + oldest);
             for (var index = _retainedFileCount - 2; index >= 0; index--)
             {
                 var source = index == 0 ? BufferPath : BufferPath + "." + index;
