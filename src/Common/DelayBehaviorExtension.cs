@@ -34,7 +34,7 @@ namespace VALNEVIK.Huxley.ServiceModel.Behavior
             {
                 foreach (var operation in endpoint.Contract.Operations)
                 {
-                    if (_element.Operations.Contains(operation.Name) && operation.Behaviors.Find<DelayOperationBehavior>() == null)
+                    if (_element.Operations.Contains(operation.Name))
                     {
                         operation.Behaviors.Add(new DelayOperationBehavior(_element.Delay));
                     }
