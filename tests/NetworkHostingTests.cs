@@ -179,6 +179,26 @@ namespace VALNEVIK.Huxley.ServiceModel.Server.Tests
         }
 
         [Fact]
+        public void TypedWireHost_KeepsAnOperationsExceptionDetailFromTheCaller()
+        {
+            var companyFilePath = TestSupport.CreateCompanyFile(out _);
+            var host = new TypedWireServiceHostFactory().CreateServiceHost(typeof(OperationProbe), companyFile => new OperationProbe());
+            host.Open();
+            try
+            {
+                OperationProbe.Body = () => throw new InvalidOperationException("internal detail");
+                var fault = Assert.Throws<FaultException>(() => TestSupport.Call<IOperationProbe, object>(
+                    ServerHostingHelper.BaseServerAddress + "OperationProbe.svc", TestSupport.NetworkHeaders(companyFilePath), probe => { probe.Run(); return null; }));
+
+                Assert.DoesNotContain("internal detail", fault.Message);
+            }
+            finally
+            {
+                host.Close();
+            }
+        }
+
+        [Fact]
         public void TypedWireBehaviors_StandOnceEachAfterTheHuxleyBehavior()
         {
             var behaviors = new KeyedByTypeCollection<IServiceBehavior>

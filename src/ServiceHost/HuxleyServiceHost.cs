@@ -119,7 +119,7 @@ namespace VALNEVIK.Huxley.ServiceModel.Server.ServiceHost
             serviceBehavior.InstanceContextMode = InstanceContextMode.PerCall;
             serviceBehavior.ConcurrencyMode = ConcurrencyMode.Single;
             serviceBehavior.AddressFilterMode = AddressFilterMode.Any;
-            serviceBehavior.IncludeExceptionDetailInFaults = true;
+            serviceBehavior.IncludeExceptionDetailInFaults = CloudConfiguration.Configuration.IncludeExceptionDetailInFaults;
 
             AddHuxleyBehaviors();
         }
