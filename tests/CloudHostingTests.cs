@@ -155,6 +155,9 @@ namespace VALNEVIK.Huxley.ServiceModel.Server.Tests
                 var flare = ((IGatewayService)new ServerInstanceProvider().GetInstance(null, TestSupport.RequestMessage(flareHeaders.Concat(ClientTimeHeader()).ToDictionary(h => h.Key, h => h.Value)))).GetCompanyFileInfo();
                 Assert.Equal(TestSupport.ReadDataFileGuid(flarePath), flare.DataFileGuid);
                 Assert.Equal("Administrator", flare.UserName);
+
+                flareHeaders["CompanyFile"] = "company";
+                Assert.Throws<ArgumentException>(() => new ServerInstanceProvider().GetInstance(null, TestSupport.RequestMessage(flareHeaders.Concat(ClientTimeHeader()).ToDictionary(h => h.Key, h => h.Value))));
             }, messageHeaders: ClientTimeHeader());
         }
 

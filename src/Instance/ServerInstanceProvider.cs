@@ -211,7 +211,13 @@ namespace VALNEVIK.Huxley.ServiceModel.Server.Instance
                 var sqlConnectionStringAzure = System.Configuration.ConfigurationManager.ConnectionStrings["SqlAzure"].ConnectionString;
 
                 //Only Flare will be sending the Guid equivalent of the connection string.
-                //The connection string will be built with the database id from the CompanyFileXml.
+                //The connection string will be built with the database id from the CompanyFileXml,
+                //which must be a GUID.
+                if (companyFileXml.AsGuid() == null)
+                {
+                    throw new ArgumentException("The CompanyFile header must be a database id.", "CompanyFile");
+                }
+
                 string strSqlDbConnString = string.Format(sqlConnectionStringAzure, companyFileXml);
 
                 var dataFileGuid = Guid.Empty;
