@@ -196,7 +196,7 @@ namespace VALNEVIK.Huxley.ServiceModel.Server.Instance
             var applicationLicenceXml = message == null ? null : GetHeaderValue(message, "ApplicationLicenceXml");
             var companyFileXml = message == null ? null : GetHeaderValue(message, "CompanyFile");
 
-            var clientTimeStr = GetHeaderValue(message, "ClientTime");
+            var clientTimeStr = message == null ? null : GetHeaderValue(message, "ClientTime");
             if (string.IsNullOrEmpty(clientTimeStr))
             {
                 throw new ArgumentNullException("ClientTime", "Client Time cannot be null");
