@@ -449,7 +449,16 @@ namespace VALNEVIK.Huxley.ServiceModel.Server.Instance
                     .GetDatabaseInformation(libraryPath, sqlExpressAllowed)
                     .CreateConnection();
 
-                var fileProfile = GetLocalFileProfile(libraryPath, connection);
+                ISAPIFileProfile fileProfile;
+                try
+                {
+                    fileProfile = GetLocalFileProfile(libraryPath, connection);
+                }
+                catch
+                {
+                    connection.Dispose();
+                    throw;
+                }
 
                 var companyFile =
                     new CompanyFile(
