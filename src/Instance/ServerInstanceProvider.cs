@@ -490,7 +490,7 @@ namespace VALNEVIK.Huxley.ServiceModel.Server.Instance
         {
             string absoluteLibraryPath = libraryRelativePath;
 
-            if (libraryRelativePath.StartsWith(@"\") || !Path.IsPathRooted(libraryRelativePath))
+            if (!libraryRelativePath.StartsWith(@"\\") && (libraryRelativePath.StartsWith(@"\") || !Path.IsPathRooted(libraryRelativePath)))
             {
                 absoluteLibraryPath = Path.Combine(LibraryRoot, libraryRelativePath.TrimStart('\\'));
             }

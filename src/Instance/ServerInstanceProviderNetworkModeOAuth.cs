@@ -243,7 +243,7 @@ namespace VALNEVIK.Huxley.ServiceModel.Server.Instance
 			var libraryAbsolutePath = libraryRelativePath;
 			// A path with a leading backslash counts as library-relative even though Windows
 			// treats it as rooted.
-			if (libraryRelativePath.StartsWith("\\") || !Path.IsPathRooted(libraryRelativePath))
+			if (!libraryRelativePath.StartsWith("\\\\") && (libraryRelativePath.StartsWith("\\") || !Path.IsPathRooted(libraryRelativePath)))
 			{
 				// relative path only -- make it absolute
 				libraryAbsolutePath = Path.Combine(LibraryRoot, libraryRelativePath.TrimStart('\\'));
