@@ -584,9 +584,7 @@ namespace VALNEVIK.Huxley.ServiceModel.Server
         /// <returns>The resolved object.</returns>
         public static T Resolve<T>(IDictionary<string, object> parameters)
         {
-            // Does not call InitializeContainer before reading the container, so the scope passed
-            // on may still be null; the overload it calls initializes only after that argument is
-            // taken.
+            InitializeContainer();
             return Resolve<T>(parameters, AutofacHostFactory.Container);
         }
 

@@ -31,7 +31,7 @@ namespace VALNEVIK.Huxley.ServiceModel.Server.Tests
             var dataFileGuid = Guid.NewGuid();
             var address = $"http://127.0.0.1:18737/api/{dataFileGuid}/TypedWire.svc";
             var httpHeaders = new Dictionary<string, string> { { "x-myobarl-cflsid", "session" }, { "x-myobarl-cfid", "file" } };
-            var host = new TypedWireServiceHostFactoryOAuth(type => new OperationProbeInstanceProvider())
+            var host = new TypedWireServiceHostFactoryOAuth(type => new OperationProbeInstanceProvider(type))
                 .CreateServiceHost(typeof(OperationProbe).FullName, new[] { new Uri(address) });
             host.Open();
             try
@@ -61,6 +61,24 @@ namespace VALNEVIK.Huxley.ServiceModel.Server.Tests
             {
                 host.Close();
                 IoC.SetContainer(null);
+            }
+        }
+
+        [Fact]
+        public void TypedWireOAuthHost_RunsAnAsyncOperationThroughItsWrappedInvoker()
+        {
+            ApplicationContext.IsWindowsService = false;
+            var address = "http://127.0.0.1:18738/AsyncProbe.svc";
+            var host = new TypedWireServiceHostFactoryOAuth(type => new OperationProbeInstanceProvider(type))
+                .CreateServiceHost(typeof(AsyncOperationProbe).FullName, new[] { new Uri(address) });
+            host.Open();
+            try
+            {
+                Assert.Equal("ran", TestSupport.Call<IAsyncOperationProbe, string>(address, new Dictionary<string, string>(), probe => probe.EndRun(probe.BeginRun(null, null))));
+            }
+            finally
+            {
+                host.Close();
             }
         }
 
@@ -148,6 +166,7 @@ namespace VALNEVIK.Huxley.ServiceModel.Server.Tests
                 try
                 {
                     IoC.SetContainer(null);
+                    Assert.Same(CloudConfiguration.Configuration, IoC.Resolve<ICloudConfiguration>(new Dictionary<string, object>()));
                     IoC.InitializeContainer();
 
                     Assert.Equal(!appService, AutofacHostFactory.Container.IsRegistered<IAuditor>());

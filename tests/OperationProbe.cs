@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Runtime.ExceptionServices;
 using System.ServiceModel;
 using System.ServiceModel.Dispatcher;
+using System.Threading.Tasks;
 
 namespace VALNEVIK.Huxley.ServiceModel.Server.Tests
 {
@@ -13,16 +14,47 @@ namespace VALNEVIK.Huxley.ServiceModel.Server.Tests
         void Run();
     }
 
+    [ServiceContract]
+    public interface IAsyncOperationProbe
+    {
+        [OperationContract(AsyncPattern = true)]
+        IAsyncResult BeginRun(AsyncCallback callback, object state);
+
+        string EndRun(IAsyncResult result);
+    }
+
+    public class AsyncOperationProbe : IAsyncOperationProbe
+    {
+        public IAsyncResult BeginRun(AsyncCallback callback, object state)
+        {
+            var run = Task.Factory.StartNew(_ => "ran", state);
+            run.ContinueWith(done => callback?.Invoke(done));
+            return run;
+        }
+
+        public string EndRun(IAsyncResult result)
+        {
+            return ((Task<string>)result).Result;
+        }
+    }
+
     public class OperationProbeInstanceProvider : IInstanceProvider
     {
+        private readonly Type _serviceType;
+
+        public OperationProbeInstanceProvider(Type serviceType)
+        {
+            _serviceType = serviceType;
+        }
+
         public object GetInstance(InstanceContext instanceContext)
         {
-            return new OperationProbe();
+            return Activator.CreateInstance(_serviceType);
         }
 
         public object GetInstance(InstanceContext instanceContext, System.ServiceModel.Channels.Message message)
         {
-            return new OperationProbe();
+            return Activator.CreateInstance(_serviceType);
         }
 
         public void ReleaseInstance(InstanceContext instanceContext, object instance)

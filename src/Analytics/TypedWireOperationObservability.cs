@@ -378,14 +378,13 @@ namespace VALNEVIK.Huxley.ServiceModel.Server.Analytics
 
         public IAsyncResult InvokeBegin(object instance, object[] inputs, AsyncCallback callback, object state)
         {
-            // Only the synchronous path is wrapped; an async operation would fail here rather than
-            // run unobserved.
-            throw new NotSupportedException("TypedWire operation observability supports synchronous WCF operations only.");
+            // Only the synchronous path is observed; an async operation runs unobserved.
+            return _inner.InvokeBegin(instance, inputs, callback, state);
         }
 
         public object InvokeEnd(object instance, out object[] outputs, IAsyncResult result)
         {
-            throw new NotSupportedException("TypedWire operation observability supports synchronous WCF operations only.");
+            return _inner.InvokeEnd(instance, out outputs, result);
         }
     }
 
