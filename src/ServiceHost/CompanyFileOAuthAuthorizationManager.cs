@@ -140,10 +140,13 @@ namespace VALNEVIK.Huxley.ServiceModel.Server.ServiceHost
 
                 stopWatch.Stop();
             }
+            catch (Exception ex)
+            {
+                failureMessage = ex.Message;
+                throw;
+            }
             finally
             {
-                // If any step above throws, this still runs and logs a failure-free event, because
-                // failureMessage stays null.
                 var callTraceId = CallSessionOperationContext.Current.SessionId;
                 // A null Guid? turns into an empty string here, so events for early failures carry
                 // blank file and session ids.

@@ -41,6 +41,9 @@ namespace VALNEVIK.Huxley.ServiceModel.Server.ServiceHost
                 // later callers do not fail.
                 SplitSdk.Initialize(null);
             }
+
+            // Install the DynamicAssemblyResolver so that unresolved assemblies can be resolved
+            AppDomain.CurrentDomain.AssemblyResolve += new DynamicAssemblyResolver().ResolveEventHandler;
         }
 
         public HuxleyServiceHostFactoryOAuth()
@@ -56,9 +59,6 @@ namespace VALNEVIK.Huxley.ServiceModel.Server.ServiceHost
             // The limit is only ever raised; a configured value below the current limit is
             // ignored.
             SetServicePointConnectionLimit();
-
-            // Install the DynamicAssemblyResolver so that unresolved assemblies can be resolved
-            AppDomain.CurrentDomain.AssemblyResolve += new DynamicAssemblyResolver().ResolveEventHandler;
         }
 
         private static void SetServicePointConnectionLimit()
