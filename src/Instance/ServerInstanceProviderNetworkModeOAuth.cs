@@ -241,8 +241,8 @@ namespace VALNEVIK.Huxley.ServiceModel.Server.Instance
 		private static string GetAbsoluteLibraryPath(string libraryRelativePath)
 		{
 			var libraryAbsolutePath = libraryRelativePath;
-			// A path with a leading backslash counts as library-relative even though Windows
-			// treats it as rooted.
+			// A path with one leading backslash counts as library-relative even though Windows
+			// treats it as rooted; a UNC path is kept as given.
 			if (!libraryRelativePath.StartsWith("\\\\") && (libraryRelativePath.StartsWith("\\") || !Path.IsPathRooted(libraryRelativePath)))
 			{
 				// relative path only -- make it absolute
