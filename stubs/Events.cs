@@ -17,18 +17,12 @@ namespace VALNEVIK.Huxley.Utilities.EventEmitter
 
     public class EventEmitter : IEventEmitter
     {
-        private readonly bool _enabled;
-
         public EventEmitter(bool enabled, int maxBatchSize, int minBatchSize, IEventDelivery delivery, TimeSpan? flushInterval, ILogger logger)
         {
-            _enabled = enabled;
         }
-
-        public bool IsStarted { get; private set; }
 
         public void Start()
         {
-            IsStarted = _enabled;
         }
     }
 
