@@ -85,8 +85,7 @@ namespace VALNEVIK.Huxley.ServiceModel.Server.Instance
             var alexandriaConfigurationSettings = new AlexandriaConfigurationSettings(
                 config.AlexandriaApiUrl);
 
-            var sqlExpressAllowed = false;
-            var isSqlExpressSet = bool.TryParse(System.Configuration.ConfigurationManager.AppSettings.Get("SqlExpressAllowed"), out sqlExpressAllowed);
+            bool.TryParse(System.Configuration.ConfigurationManager.AppSettings.Get("SqlExpressAllowed"), out var sqlExpressAllowed);
 
             return new HuxleyConfigurationSettings(
                 config.ActivationServiceUrl,
@@ -257,23 +256,23 @@ namespace VALNEVIK.Huxley.ServiceModel.Server.Instance
                 Level = userClaims.ProductLevel
             };
 
-            var fileProfile2 = new FileProfile
+            var claimsFileProfile = new FileProfile
             {
                 FileKeyData = fileKeyData,
                 ProductProfile = productProfile
             };
 
-            var applicationBuilder2 = new CloudApplicationBuilder()
+            var claimsApplicationBuilder = new CloudApplicationBuilder()
                 .WithApplicationLicenseXml(userClaims.ApplicationLicenceXml)
                 .WithConfigurationSetting(configurationSettings)
                 .WithLoginSession(userClaims.CompanyFileLoginSession)
                 .WithConnection(GetConnection(userClaims.DbConnectionString))
-                .WithFileProfile(fileProfile2)
+                .WithFileProfile(claimsFileProfile)
                 .WithUIAccessFlags(userClaims.UIAccessFlags);
 
-            var app2 = applicationBuilder2.Build(clientTime, userClaims.DataFileGuid);
+            var claimsApp = claimsApplicationBuilder.Build(clientTime, userClaims.DataFileGuid);
 
-            return app2.GetCompanyFile(userClaims.Username);
+            return claimsApp.GetCompanyFile(userClaims.Username);
         }
 
         private object GetNetworkHostedInstance(InstanceContext instanceContext, Message message, IHuxleyConfigurationSettings configurationSettings)
@@ -442,8 +441,7 @@ namespace VALNEVIK.Huxley.ServiceModel.Server.Instance
             {
                 libraryPath = GetAbsoluteLibraryPath(libraryPath);
 
-                var sqlExpressAllowed = false;
-                var acceptsSqlExpress = bool.TryParse(System.Configuration.ConfigurationManager.AppSettings.Get("SqlExpressAllowed"), out sqlExpressAllowed);
+                bool.TryParse(System.Configuration.ConfigurationManager.AppSettings.Get("SqlExpressAllowed"), out var sqlExpressAllowed);
 
                 var connection = DatabaseInformationHelper
                     .GetDatabaseInformation(libraryPath, sqlExpressAllowed)
@@ -460,19 +458,16 @@ namespace VALNEVIK.Huxley.ServiceModel.Server.Instance
                     throw;
                 }
 
-                var companyFile =
-                    new CompanyFile(
-                        application,
-                        connection,
-                        new LocalServiceContext(),
-                        fileProfile: fileProfile);
-                return companyFile;
+                return new CompanyFile(
+                    application,
+                    connection,
+                    new LocalServiceContext(),
+                    fileProfile: fileProfile);
             }
 
             //Else there was session key, and that means that a company file object already exists.  So we
             //just need to find the object in the session cache, and return it.
-            var companyFile2 = CompanyFileSessionCache.GetSession(sessionKey) ?? throw new HuxleySessionTimeoutException();
-            return companyFile2;
+            return CompanyFileSessionCache.GetSession(sessionKey) ?? throw new HuxleySessionTimeoutException();
         }
 
         /// <summary>
@@ -482,7 +477,7 @@ namespace VALNEVIK.Huxley.ServiceModel.Server.Instance
         /// to the <see cref="LibraryRoot"/> and an absolute path is returned.
         /// </summary>
         /// <param name="libraryRelativePath">
-        /// A path to an alelxandra library or a relative path to an alexandria library.  If libraryPath is a UNC
+        /// A path to an alexandria library or a relative path to an alexandria library.  If libraryPath is a UNC
         /// path it is assumed to be unchanging and is returned as is.
         /// </param>
         /// <returns>An absolute path to the specified alexandria library.</returns>

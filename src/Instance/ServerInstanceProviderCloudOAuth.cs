@@ -25,7 +25,7 @@ namespace VALNEVIK.Huxley.ServiceModel.Server.Instance
 	/// </summary>
 	public class ServerInstanceProviderCloudOAuth : ServerInstanceProviderOAuthBase, IInstanceProvider
 	{
-		private static readonly ILogger DiagnosticsLogger = LogManager.GetCurrentClassLogger(null);
+		private static readonly ILogger DiagnosticsLogger = LogManager.GetCurrentClassLogger();
 		private readonly Func<ICompanyFile, object> _serviceFactory;
 
 		public ServerInstanceProviderCloudOAuth()

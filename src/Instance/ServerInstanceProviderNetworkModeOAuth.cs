@@ -33,7 +33,7 @@ namespace VALNEVIK.Huxley.ServiceModel.Server.Instance
 	/// </summary>
 	public class ServerInstanceProviderNetworkModeOAuth : ServerInstanceProviderOAuthBase, IInstanceProvider
 	{
-		private static readonly ILogger DiagnosticsLogger = LogManager.GetCurrentClassLogger(null);
+		private static readonly ILogger DiagnosticsLogger = LogManager.GetCurrentClassLogger();
 		private static string _libraryRoot;
 		private static readonly System.Version Version = Assembly.GetExecutingAssembly().GetName().Version;
 		private readonly Func<ICompanyFile, object> _serviceFactory;
@@ -111,13 +111,13 @@ namespace VALNEVIK.Huxley.ServiceModel.Server.Instance
 			// HuxleyVersionException is thrown.
 			ValidateVersion(appLicence.ProductVersion);
 
-			var context = new Application(ServerServiceFactoryManager.Instance, appLicence, ConfigSettings, new FileProfileRepository())
+			var application = new Application(ServerServiceFactoryManager.Instance, appLicence, ConfigSettings, new FileProfileRepository())
 				{
 					ClientTime = hasClientTime ? (DateTime?) clientTime : null
 				};
 
 			// get company file
-			var companyFile = string.IsNullOrWhiteSpace(companyFileAbsolutePath) ? null : GetLocalCompanyFile(context, sessionToken, companyFileAbsolutePath);
+			var companyFile = string.IsNullOrWhiteSpace(companyFileAbsolutePath) ? null : GetLocalCompanyFile(application, sessionToken, companyFileAbsolutePath);
 			if (_serviceFactory != null)
 			{
 				if (companyFile == null)
@@ -149,7 +149,7 @@ namespace VALNEVIK.Huxley.ServiceModel.Server.Instance
 				}
 			}
 
-			return new GatewayService(context, companyFile, !string.IsNullOrWhiteSpace(sessionToken), ServiceContext.TierMode.IwsDirect);
+			return new GatewayService(application, companyFile, !string.IsNullOrWhiteSpace(sessionToken), ServiceContext.TierMode.IwsDirect);
 		}
 
 		private static void DisposeAttachedCompanyFile(InstanceContext instanceContext)
@@ -222,15 +222,15 @@ namespace VALNEVIK.Huxley.ServiceModel.Server.Instance
 				ICompanyFileLicence licence;
 				ISAPIFileProfile profile;
 				GetLocalKeyFileData(libraryAbsolutePath, out profile, out licence);
-				return new CompanyFile(application, new SqlCeConnection(libraryAbsolutePath), new LocalServiceContext(), licence, profile, null, (VALNEVIK.Huxley.API.Services.Core.IServiceFactoryManager) null);
+				return new CompanyFile(application, new SqlCeConnection(libraryAbsolutePath), new LocalServiceContext(), licence, profile, null, null);
 			}
 
-			var res = CompanyFileSessionCache.GetSession(sessionKey);
-			if (res == null)
+			var companyFile = CompanyFileSessionCache.GetSession(sessionKey);
+			if (companyFile == null)
 			{
 				throw new HuxleySessionTimeoutException();
 			}
-			return res;
+			return companyFile;
 		}
 
 		/// <summary>
