@@ -7,7 +7,6 @@ using VALNEVIK.Huxley.BusinessLayer.Framework.Core;
 using VALNEVIK.Huxley.BusinessLayer.Repositories;
 using VALNEVIK.Huxley.Context;
 using VALNEVIK.Huxley.Service.Factory;
-using VALNEVIK.Huxley.Utilities.ARLive.WebServices;
 
 namespace VALNEVIK.Huxley.ServiceModel.Server.LibraryAccess
 {
@@ -90,7 +89,7 @@ namespace VALNEVIK.Huxley.ServiceModel.Server.LibraryAccess
                 null,
                 null,
                 null,
-                (IWebServiceClientSettings)null,
+                null,
                 tableUrl, //tax tables
                 null,
                 null,

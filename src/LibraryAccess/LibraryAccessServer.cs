@@ -22,7 +22,7 @@ namespace VALNEVIK.Huxley.ServiceModel.Server.LibraryAccess
 
         public void Start()
         {   
-            var address = new Uri(string.Format(StringConstants.LibraryAccessNamesPipeUriSeed, _version));
+            var address = new Uri(string.Format(StringConstants.LibraryAccessNamedPipeUriSeed, _version));
 
             _host = new LibraryAccessServiceHost(typeof(LibraryAccessService), address);
 

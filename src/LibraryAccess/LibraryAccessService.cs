@@ -162,11 +162,11 @@ namespace VALNEVIK.Huxley.ServiceModel.Server.LibraryAccess
 			var connectionInfo = _huxleyConnectionInformationFactory(fileAbsolutePath, _application.ConfigurationSettings.SqlExpressAllowed);
 
 			// Fetch the licence data for the specified connection
-			using (var ioCompanyFile = _application.GetCompanyFileWithFileKeyData(connectionInfo.CreateConnection()))
+			using (var companyFile = _application.GetCompanyFileWithFileKeyData(connectionInfo.CreateConnection()))
 			{
 				// The company file is disposed when the using block ends, so the GUID value is
 				// read inside it.
-				ICompanyFileLicence fileLicence = _application.CreateService<ILicenceService>(ioCompanyFile).GetCompanyFileLicence();
+				ICompanyFileLicence fileLicence = _application.CreateService<ILicenceService>(companyFile).GetCompanyFileLicence();
 				if (fileLicence.DataFileGuid != null)
 				{
 					return fileLicence.DataFileGuid.Value.ToString();
@@ -199,9 +199,9 @@ namespace VALNEVIK.Huxley.ServiceModel.Server.LibraryAccess
                     ExceptionManager.ThrowOnFileNotInExpectedFolder(fullPath, operationRootPath, FileIsNotLocatedInOperationFolderError);
                     Boolean sqlExpressAllowed;
                     // The SqlExpressAllowed app setting decides whether .mdf files are accepted besides .myox files
-                    ConfigurationHelper.GetAppSettingValue("SqlExpressAllowed", out string tempString, true);
+                    ConfigurationHelper.GetAppSettingValue("SqlExpressAllowed", out string sqlExpressAllowedSetting, true);
                     // A missing or unparsable setting counts as false, so only .myox is accepted.
-                    if (bool.TryParse(tempString, out sqlExpressAllowed) && sqlExpressAllowed)
+                    if (bool.TryParse(sqlExpressAllowedSetting, out sqlExpressAllowed) && sqlExpressAllowed)
                     {
                         ExceptionManager.ThrowOnUnexpectedFileExtensions(fullPath, new string[] { ".myox", ".mdf" }, FileExtensionError);
                     }

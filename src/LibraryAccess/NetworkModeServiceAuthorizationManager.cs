@@ -18,10 +18,10 @@ namespace VALNEVIK.Huxley.ServiceModel.Server.LibraryAccess
         {
             var result = base.CheckAccess(operationContext, ref message);
 
-            object obj;
-            if (operationContext.ServiceSecurityContext.AuthorizationContext.Properties.TryGetValue("Principal", out obj))
+            object principalProperty;
+            if (operationContext.ServiceSecurityContext.AuthorizationContext.Properties.TryGetValue("Principal", out principalProperty))
             {
-                var principal = obj as IClaimsPrincipal;
+                var principal = principalProperty as IClaimsPrincipal;
                 if (principal != null)
                 {
                     Thread.CurrentPrincipal = principal;

@@ -7,7 +7,7 @@ namespace VALNEVIK.Huxley.ServiceModel.Server.LibraryAccess
         /// Placeholder {0} is filled by a caller through string.Format to build a per-instance pipe
         /// address.
         /// </summary>
-        internal const string LibraryAccessNamesPipeUriSeed = "net.pipe://localhost/HuxleyServer-{0}";
+        internal const string LibraryAccessNamedPipeUriSeed = "net.pipe://localhost/HuxleyServer-{0}";
 
         internal const string LibraryAccessNamedPipeName = "HuxleyLibraryAccessPipe";
         #endregion
