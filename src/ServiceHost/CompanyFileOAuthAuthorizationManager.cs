@@ -192,7 +192,7 @@ namespace VALNEVIK.Huxley.ServiceModel.Server.ServiceHost
                 return;
             }
 
-            var loginEvent = new AuthorizationManagerEvent
+            var authorizationEvent = new AuthorizationManagerEvent
             {
                 EnvironmentInstanceId = _environmentHostName,
                 EnvironmentDeploymentId = _environmentDeploymentId,
@@ -208,7 +208,7 @@ namespace VALNEVIK.Huxley.ServiceModel.Server.ServiceHost
                 SourceIpAddress = sourceIpAddress,
                 UserId = userId
             };
-            _analyticsLogger.Log(loginEvent);
+            _analyticsLogger.Log(authorizationEvent);
         }
 
         private static void LogTokenValidationException(string oAuthToken, Guid companyFileId, Guid loginSessionId, OAuthTokenValidationException ex)

@@ -126,17 +126,17 @@ namespace VALNEVIK.Huxley.ServiceModel.Server.ServiceHost
 
         private void ConfigureThrottlingServiceBehavior()
         {
-            ServiceThrottlingBehavior serviceBehavior = Description.Behaviors.Find<ServiceThrottlingBehavior>();
+            ServiceThrottlingBehavior serviceThrottlingBehavior = Description.Behaviors.Find<ServiceThrottlingBehavior>();
 
-            if (serviceBehavior == null)
+            if (serviceThrottlingBehavior == null)
             {
-                serviceBehavior = new ServiceThrottlingBehavior();
-                Description.Behaviors.Add(serviceBehavior);
+                serviceThrottlingBehavior = new ServiceThrottlingBehavior();
+                Description.Behaviors.Add(serviceThrottlingBehavior);
             }
 
-            serviceBehavior.MaxConcurrentCalls = Int32.MaxValue;
-            serviceBehavior.MaxConcurrentSessions = Int32.MaxValue;
-            serviceBehavior.MaxConcurrentInstances = Int32.MaxValue;
+            serviceThrottlingBehavior.MaxConcurrentCalls = Int32.MaxValue;
+            serviceThrottlingBehavior.MaxConcurrentSessions = Int32.MaxValue;
+            serviceThrottlingBehavior.MaxConcurrentInstances = Int32.MaxValue;
         }
 
         private void ConfigureServiceDelaysBehaviour()

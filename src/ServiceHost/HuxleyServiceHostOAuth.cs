@@ -98,12 +98,12 @@ namespace VALNEVIK.Huxley.ServiceModel.Server.ServiceHost
 
                 string baseServerAddress = ServerHostingHelper.BaseServerAddress;
                 string serviceName = $"{Description.ServiceType.Name}.svc";
-                var relativeAddress = baseServerAddress + serviceName;
+                var serviceUrlAddress = baseServerAddress + serviceName;
 
                 var binding = BindingHelper.Instance.CreateHuxleyServerNetworkModeBinding();
-                foreach (var serviceType in contractTypes)
+                foreach (var contractType in contractTypes)
                 {
-                    AddServiceEndpoint(serviceType, binding, new Uri(relativeAddress));
+                    AddServiceEndpoint(contractType, binding, new Uri(serviceUrlAddress));
                 }
             }
             else
@@ -120,9 +120,9 @@ namespace VALNEVIK.Huxley.ServiceModel.Server.ServiceHost
                     baseAddress = BaseAddresses.Single(uri => uri.Scheme == scheme);
                 }
 
-                foreach (var serviceType in contractTypes)
+                foreach (var contractType in contractTypes)
                 {
-                    AddServiceEndpoint(serviceType, binding,
+                    AddServiceEndpoint(contractType, binding,
                                isAppServiceHost ? string.Empty : baseAddress.AbsoluteUri);
                 }
             }
@@ -161,16 +161,16 @@ namespace VALNEVIK.Huxley.ServiceModel.Server.ServiceHost
 
         private void ConfigureThrottlingServiceBehavior()
         {
-            var serviceThrottlingBehaviorAttribute = Description.Behaviors.Find<ServiceThrottlingBehavior>();
-            if (serviceThrottlingBehaviorAttribute == null)
+            var serviceThrottlingBehavior = Description.Behaviors.Find<ServiceThrottlingBehavior>();
+            if (serviceThrottlingBehavior == null)
             {
-                serviceThrottlingBehaviorAttribute = new ServiceThrottlingBehavior();
-                Description.Behaviors.Add(serviceThrottlingBehaviorAttribute);
+                serviceThrottlingBehavior = new ServiceThrottlingBehavior();
+                Description.Behaviors.Add(serviceThrottlingBehavior);
             }
             // The throttles are raised to int.MaxValue, so WCF never queues calls.
-            serviceThrottlingBehaviorAttribute.MaxConcurrentCalls = Int32.MaxValue;
-            serviceThrottlingBehaviorAttribute.MaxConcurrentSessions = Int32.MaxValue;
-            serviceThrottlingBehaviorAttribute.MaxConcurrentInstances = Int32.MaxValue;
+            serviceThrottlingBehavior.MaxConcurrentCalls = Int32.MaxValue;
+            serviceThrottlingBehavior.MaxConcurrentSessions = Int32.MaxValue;
+            serviceThrottlingBehavior.MaxConcurrentInstances = Int32.MaxValue;
         }
 
         private void ConfigureServiceDelaysBehaviour()

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.ServiceModel;
 using System.ServiceModel.Activation;
 using System.ServiceModel.Description;
@@ -66,11 +67,9 @@ namespace VALNEVIK.Huxley.ServiceModel.Server.ServiceHost
                 ? constructorString.Split(',')[0].Trim()
                 : constructorString.Trim();
 
-            var fallbackType = System.Linq.Enumerable.FirstOrDefault(
-                System.Linq.Enumerable.Select(
-                    AppDomain.CurrentDomain.GetAssemblies(),
-                    a => a.GetType(simpleName, false, false)),
-                t => t != null);
+            var fallbackType = AppDomain.CurrentDomain.GetAssemblies()
+                .Select(a => a.GetType(simpleName, false, false))
+                .FirstOrDefault(t => t != null);
 
             if (fallbackType != null)
             {
