@@ -573,7 +573,7 @@ namespace VALNEVIK.Huxley.ServiceModel.Server
                 .Select(parameter => new NamedParameter(parameter.Key, parameter.Value))
                 .ToList();
 
-            return scope.ResolveNamed<T>(name, namedParameters.Cast<Parameter>().ToArray());
+            return scope.ResolveNamed<T>(name, namedParameters.ToArray());
         }
 
         /// <summary>

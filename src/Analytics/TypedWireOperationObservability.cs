@@ -298,11 +298,7 @@ namespace VALNEVIK.Huxley.ServiceModel.Server.Analytics
 
             var dataFileGuid = localPath
                 .Split('/')
-                .FirstOrDefault(x =>
-                {
-                    Guid tempGuid;
-                    return Guid.TryParse(x, out tempGuid);
-                });
+                .FirstOrDefault(x => Guid.TryParse(x, out _));
 
             return dataFileGuid ?? Guid.Empty.ToString();
         }
